@@ -174,6 +174,7 @@ namespace GarvoNia
 		{
 			if (!m_Extract)
 			{
+				this.Closing -= new System.ComponentModel.CancelEventHandler(this.frmUpdater_Closing);
 				Application.Exit();
 			}
 		}
