@@ -333,7 +333,7 @@ namespace GarvoNia
 					{
 						sFile = Entries[Entries.Length-1];
 					}
-					if (Environment.GetEnvironmentVariable("TEMP")!="")
+					if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TEMP")))
 					{
 						sFile = System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP"),sFile);
 					}
@@ -471,7 +471,7 @@ namespace GarvoNia
 				this.lblInfo.Text = "Unable to complete update. Please contact technical support.";
 				this.picStart.Visible = false;
 				MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-				this.btnCancel.Visible=true;
+				this.btnCancel.Visible = this.btnCancel.Enabled = true;
 			}
 			finally 
 			{
@@ -487,9 +487,9 @@ namespace GarvoNia
 			string sFileName = "";
 			if (Folder!="")
 			{
-				if (!Folder.EndsWith("\\")) 
+				if (!Folder.EndsWith(Path.DirectorySeparatorChar.ToString())) 
 				{
-					Folder += "\\";
+					Folder += Path.DirectorySeparatorChar;
 				}
 
 				try
@@ -513,7 +513,7 @@ namespace GarvoNia
 								throw new IOException("The archive entry '" + sFileName + "' lies outside the folder '" + Folder + "'.");
 							}
 
-							string[] files = theEntry.Name.Split( Convert.ToChar("\\") );
+							string[] files = theEntry.Name.Split('/', '\\');
 							string newFolder = Folder;
 							if (!Directory.Exists(Folder)) Directory.CreateDirectory(Folder);
 
@@ -521,9 +521,9 @@ namespace GarvoNia
 							for (int i=0; i<(files.Length-1);i++) 
 							{
 								newFolder+= files[i];
-								if (!newFolder.EndsWith("\\")) 
+								if (!newFolder.EndsWith(Path.DirectorySeparatorChar.ToString())) 
 								{
-									newFolder += "\\";
+									newFolder += Path.DirectorySeparatorChar;
 								}
 
 								if (!Directory.Exists(newFolder)) Directory.CreateDirectory(newFolder);
@@ -602,9 +602,9 @@ namespace GarvoNia
 		private static bool IsInsideFolder(string folder, string path)
 		{
 			string root = Path.GetFullPath(folder);
-			if (!root.EndsWith("\\"))
+			if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
-				root += "\\";
+				root += Path.DirectorySeparatorChar;
 			}
 			return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
 		}
