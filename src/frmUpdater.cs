@@ -412,7 +412,6 @@ namespace GarvoNia
 							if (File.Exists(m_Args["Executable"]))
 							{
 								this.lblInfo.Text= (!string.IsNullOrEmpty(m_FinishText)?m_FinishText:"Completed downloading update.\r\nClick the Restart button to continue.");
-								this.btnRestart.Text = "Restart";
 							}
 							else
 							{

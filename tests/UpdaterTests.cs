@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -227,6 +229,55 @@ namespace GarvoNia.Tests
 			Assert.StartsWith("GET /" + m_Name, m_Requests.Last());
 			Assert.True(Find(form, "btnRestart").Visible);
 			form.Dispose();
+		}
+
+		[Fact]
+		public void Restart_StartsTheExecutableWithItsArgumentsAndCloses()
+		{
+			string sProgram = Path.Combine(m_App, "start.sh");
+			File.WriteAllText(sProgram, "#!/bin/sh\necho \"$@\" > \"$0.out\"\n");
+			Process.Start("chmod", "+x " + sProgram).WaitForExit();
+			ServeZip(null, "readme.txt", "new");
+			frmUpdater form = Install("/Download:" + m_Url, "/Executable:" + sProgram, "/Arguments:--updated now");
+			Assert.Equal("Acme is up to date.", Find(form, "lblInfo").Text);
+			Assert.Equal("Start Acme", Find(form, "btnRestart").Text);
+			((Button)Find(form, "btnRestart")).PerformClick();
+			Assert.True(form.IsDisposed || !form.Visible);
+			DateTime end = DateTime.Now.AddSeconds(10);
+			while (!File.Exists(sProgram + ".out") && DateTime.Now < end) Thread.Sleep(50);
+			Assert.Equal("--updated now\n", File.ReadAllText(sProgram + ".out"));
+		}
+
+		[Fact]
+		public void Restart_NamesAMissingExecutableAndReadsClose()
+		{
+			ServeZip(null, "readme.txt", "new");
+			frmUpdater form = Install("/Download:" + m_Url, "/Executable:" + Path.Combine(m_App, "gone.exe"));
+			Assert.Contains("'" + Path.Combine(m_App, "gone.exe") + "'", Find(form, "lblInfo").Text);
+			Assert.Equal("Close", Find(form, "btnRestart").Text);
+			form.Dispose();
+		}
+
+		[Fact]
+		public void Branding_TitleTextAndColoursComeFromTheConfig()
+		{
+			frmUpdater form = Show(f => true);
+			Assert.Equal("Acme Updater", form.Text);
+			Assert.Equal("Fetching Acme...", Find(form, "lblInfo").Text);
+			BlendPanel panel = (BlendPanel)Find(form, "pnlBackground");
+			Assert.Equal(Color.FromArgb(0xFF, 0xE0, 0xC0), panel.BackColor);
+			Assert.Equal(Color.FromArgb(0, 64, 128), panel.SecondColor);
+			form.Dispose();
+		}
+
+		[Fact]
+		public void Cancel_ClosesTheWaitingWindow()
+		{
+			frmUpdater form = Show(f => true);
+			Assert.True(Find(form, "btnCancel").Visible);
+			Assert.False(Find(form, "btnRestart").Visible);
+			((Button)Find(form, "btnCancel")).PerformClick();
+			Assert.True(form.IsDisposed || !form.Visible);
 		}
 	}
 }
