@@ -395,41 +395,50 @@ namespace GarvoNia
 				if (File.Exists(_fileName))
 				{
 					m_Extract = true;
-					this.btnCancel.Enabled = false;
-					this.lblInfo.Text = "Extracting Files....";
+					this.Invoke((MethodInvoker)delegate
+					{
+						this.btnCancel.Enabled = false;
+						this.lblInfo.Text = "Extracting Files....";
+					});
 
 					if (ExtractAllFiles(m_Args["Path"],_fileName))
 					{
 						m_Extract = false;
-						this.picStart.Visible = false;
-						if (m_Args.ContainsKey("Executable")==false || m_Args["Executable"]==string.Empty)
+						this.Invoke((MethodInvoker)delegate
 						{
-							this.btnRestart.Text = "Close";
-							this.lblInfo.Text = "Completed downloading update.";
-						}
-						else
-						{
-							if (File.Exists(m_Args["Executable"]))
+							this.picStart.Visible = false;
+							if (m_Args.ContainsKey("Executable")==false || m_Args["Executable"]==string.Empty)
 							{
-								this.lblInfo.Text= (!string.IsNullOrEmpty(m_FinishText)?m_FinishText:"Completed downloading update.\r\nClick the Restart button to continue.");
+								this.btnRestart.Text = "Close";
+								this.lblInfo.Text = "Completed downloading update.";
 							}
 							else
 							{
-								this.lblInfo.Text = "Completed downloading update, but unable to start\r\n";
-								this.lblInfo.Text += "the application because the restart file cannot be located.\r\n";
-								this.lblInfo.Text += "Missing file is called:\r\n";
-								this.lblInfo.Text += "'" +  m_Args["Executable"] + "'.";
-								this.btnRestart.Text = "Close";
+								if (File.Exists(m_Args["Executable"]))
+								{
+									this.lblInfo.Text= (!string.IsNullOrEmpty(m_FinishText)?m_FinishText:"Completed downloading update.\r\nClick the Restart button to continue.");
+								}
+								else
+								{
+									this.lblInfo.Text = "Completed downloading update, but unable to start\r\n";
+									this.lblInfo.Text += "the application because the restart file cannot be located.\r\n";
+									this.lblInfo.Text += "Missing file is called:\r\n";
+									this.lblInfo.Text += "'" +  m_Args["Executable"] + "'.";
+									this.btnRestart.Text = "Close";
+								}
 							}
-						}
-						this.btnRestart.Visible=true;
-						this.btnCancel.Visible=false;
+							this.btnRestart.Visible=true;
+							this.btnCancel.Visible=false;
+						});
 					}
 					else
 					{
-						this.lblInfo.Text = "Unable to complete update. Please contact technical support.";
-						this.picStart.Visible = false;
-						this.btnCancel.Visible = this.btnCancel.Enabled = true;
+						this.Invoke((MethodInvoker)delegate
+						{
+							this.lblInfo.Text = "Unable to complete update. Please contact technical support.";
+							this.picStart.Visible = false;
+							this.btnCancel.Visible = this.btnCancel.Enabled = true;
+						});
 					}
 				}
 			}
@@ -458,19 +467,25 @@ namespace GarvoNia
 					sErrorMsg += "Please check that you are connected\r\n";
 					sErrorMsg += "to the internet and try again.";
 				}
-				this.lblInfo.Text = sErrorMsg;
-				sErrorMsg += "\r\n\r\nTechnical Error Description:\r\n";
-				sErrorMsg += wex.Message;
-				this.picStart.Visible = false;
-				MessageBox.Show(sErrorMsg, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-				this.btnCancel.Visible=true;
+				this.Invoke((MethodInvoker)delegate
+				{
+					this.lblInfo.Text = sErrorMsg;
+					sErrorMsg += "\r\n\r\nTechnical Error Description:\r\n";
+					sErrorMsg += wex.Message;
+					this.picStart.Visible = false;
+					MessageBox.Show(sErrorMsg, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+					this.btnCancel.Visible=true;
+				});
 			}
 			catch (Exception ex)
 			{
-				this.lblInfo.Text = "Unable to complete update. Please contact technical support.";
-				this.picStart.Visible = false;
-				MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-				this.btnCancel.Visible = this.btnCancel.Enabled = true;
+				this.Invoke((MethodInvoker)delegate
+				{
+					this.lblInfo.Text = "Unable to complete update. Please contact technical support.";
+					this.picStart.Visible = false;
+					MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+					this.btnCancel.Visible = this.btnCancel.Enabled = true;
+				});
 			}
 			finally 
 			{

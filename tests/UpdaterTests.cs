@@ -39,6 +39,8 @@ namespace GarvoNia.Tests
 			m_App = Path.Combine(m_Folder, "app");
 			Directory.CreateDirectory(m_App);
 			Environment.SetEnvironmentVariable("TEMP", m_Folder);
+			// As under a debugger: a control that is touched off the window's thread throws.
+			Control.CheckForIllegalCrossThreadCalls = true;
 			m_Listener.Start();
 			m_Url = "http://127.0.0.1:" + ((IPEndPoint)m_Listener.LocalEndpoint).Port + "/" + m_Name;
 			new Thread(Serve) { IsBackground = true }.Start();
