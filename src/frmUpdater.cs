@@ -598,6 +598,10 @@ namespace GarvoNia
 
 						theEntry = z.GetNextEntry();
 					}
+					if (sErrors != string.Empty)
+					{
+						throw new IOException(sErrors);
+					}
 					bResult = true;
 				}
 				catch (IOException ex)

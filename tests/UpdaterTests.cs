@@ -216,6 +216,11 @@ namespace GarvoNia.Tests
 			Assert.StartsWith("Unable to complete update", Find(form, "lblInfo").Text);
 			Assert.False(File.Exists(Path.Combine(m_Folder, "outside.txt")));
 			form.Dispose();
+			// /proc/version stands for a file in use: no one may delete or rename it.
+			ServeZip(null, "version", "new");
+			form = Install("/Download:" + m_Url, "/Path:/proc");
+			Assert.StartsWith("Unable to complete update", Find(form, "lblInfo").Text);
+			form.Dispose();
 		}
 
 		[Fact]
