@@ -371,16 +371,18 @@ namespace GarvoNia
 		private void DownloadFile(string _fileName)
 		{
 			WebClient webClient =null;
+			HttpWebResponse myResponse = null;
+			FileStream tempFile = null;
 			
 			try
 			{
 				WebRequest myRequest=WebRequest.Create(m_Args["Download"]);
 				myRequest.Proxy = GetProxySettings();
 				
-				HttpWebResponse myResponse =(HttpWebResponse)myRequest.GetResponse();
+				myResponse =(HttpWebResponse)myRequest.GetResponse();
 
 				System.IO.Stream resStream = myResponse.GetResponseStream();
-				FileStream tempFile = System.IO.File.Create(_fileName);
+				tempFile = System.IO.File.Create(_fileName);
 
 				int bytesSize = 0;
 				byte[] downloadBuffer = new byte[2048];
@@ -490,6 +492,8 @@ namespace GarvoNia
 			finally 
 			{
 				if (webClient!=null) webClient.Dispose();
+				if (tempFile!=null) tempFile.Close();
+				if (myResponse!=null) myResponse.Close();
 			}
 		
 		}
@@ -498,6 +502,7 @@ namespace GarvoNia
 			bool bResult = false;
 			string sErrors = string.Empty;
 			ZipInputStream z=null;
+			FileStream tempFile = null;
 			string sFileName = "";
 			if (Folder!="")
 			{
@@ -583,7 +588,7 @@ namespace GarvoNia
 							}
 							if (bExtract)
 							{
-								FileStream tempFile = System.IO.File.Create(Folder + sFileName);
+								tempFile = System.IO.File.Create(Folder + sFileName);
 
 								int bytesSize = 0;
 								byte[] downloadBuffer = new byte[2048];
@@ -610,6 +615,7 @@ namespace GarvoNia
 				}
 				finally
 				{
+					if (tempFile != null) tempFile.Close();
 					if (z != null) z.Close();
 				}
 	
