@@ -37,6 +37,8 @@ namespace GarvoNia
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
+			// Made before Load, which Mono raises before it records the window's thread: Invoke from DownloadFile then runs here, not on the worker.
+			this.CreateHandle();
 			m_Args = args;
 		}
 
