@@ -37,7 +37,7 @@ namespace GarvoNia
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
-			// Made before Load, which Mono raises before it records the window's thread: Invoke from DownloadFile then runs here, not on the worker.
+			// Made before Load, which Mono raises before it records the window's thread, so that Invoke from DownloadFile always runs on this thread.
 			this.CreateHandle();
 			m_Args = args;
 		}
