@@ -372,7 +372,6 @@ namespace GarvoNia
 		
 		private void DownloadFile(string _fileName)
 		{
-			WebClient webClient =null;
 			HttpWebResponse myResponse = null;
 			FileStream tempFile = null;
 			
@@ -493,7 +492,6 @@ namespace GarvoNia
 			}
 			finally 
 			{
-				if (webClient!=null) webClient.Dispose();
 				if (tempFile!=null) tempFile.Close();
 				if (myResponse!=null) myResponse.Close();
 			}
@@ -680,7 +678,7 @@ namespace GarvoNia
 			bool bIsNumber= true;
 			try
 			{
-				double result = double.Parse(num.ToString(), System.Globalization.NumberStyles.Integer);
+				double.Parse(num.ToString(), System.Globalization.NumberStyles.Integer);
 			}
 			catch
 			{
