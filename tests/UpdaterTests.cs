@@ -17,7 +17,7 @@ using Xunit;
 namespace GarvoNia.Tests
 {
 	/// <summary>
-	/// The updater's jobs, through frmUpdater as Updater.Main joins it, against an HTTP server of the test's own on 127.0.0.1.
+	/// What the updater does, through frmUpdater as Updater.Main joins it, against an HTTP server of the test's own on 127.0.0.1.
 	/// Branding comes from tests/App.config.
 	/// </summary>
 	public class UpdaterTests : IDisposable
